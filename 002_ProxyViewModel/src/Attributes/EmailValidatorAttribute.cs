@@ -1,0 +1,36 @@
+using System.Text.RegularExpressions;
+
+namespace ProxyViewModel.Attributes
+{
+	/// <summary>
+	/// Checks that a string value matches EmailRegex. Any non-string input, including null, fails
+	/// with a type error.
+	/// </summary>
+	public class EmailValidatorAttribute:ValidatorBaseAttribute
+	{
+		/// <summary>
+		/// This format is not used by Validate, which builds its own message.
+		/// </summary>
+		private string _errorMessage = "{0} is not a valid email";
+		public string ErrorMessage { get { return _errorMessage; } set { _errorMessage = value; } }
+
+		public static Regex EmailRegex = new Regex(@"^([a-zA-Z0-9\-\.]+)@((\[([0-9]{1,3}\.){3}[0-9]{1,3}\])|(([a-zA-Z0-9\-\.]+\.)+)([a-zA-Z]{2,4}))$");
+
+		public override ValidationResult Validate(object input)
+		{
+			ValidationResult result = new ValidationResult();
+			if (!(input is string))
+			{
+				result.IsValid = false;
+				result.ValidationError = string.Format("{0} must be of string type", PropertyName);
+				return result;
+			}
+
+			// The match is case-sensitive only in the top-level domain letters allowed, which must
+			// be 2 to 4 ASCII letters, or the domain must be a bracketed dotted IPv4 form.
+			result.IsValid = EmailRegex.IsMatch((string)input);
+			result.ValidationError = result.IsValid ? string.Empty : string.Format("\"{0}\" is not a valid email",(string)input);
+			return result;
+		}
+	}
+}

@@ -1,0 +1,26 @@
+using System.Linq.Expressions;
+using ProxyViewModel.Attributes;
+
+namespace ProxyViewModel.Messaging
+{
+    public class Messaging
+    {     
+        public static void RegisterListener(object viewModel)
+        {
+            MessengerManager.RegisterViewModel(viewModel);
+        }
+
+        public static void Publish(string selector, object[] parameters)
+        {
+            MessengerManager.PublishMessage(selector, parameters);
+        }
+
+        /// <summary>
+        /// Publishes with an empty selector, so listeners are matched by the parameter types alone.
+        /// </summary>
+        public static void Publish(params object[] parameters)
+        {
+            MessengerManager.PublishMessage(string.Empty, parameters);
+        }
+    }
+}

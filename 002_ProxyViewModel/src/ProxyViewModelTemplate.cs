@@ -1,0 +1,9 @@
+namespace ProxyViewModel
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class ProxyViewModelTemplate
+    {
+    }
+}

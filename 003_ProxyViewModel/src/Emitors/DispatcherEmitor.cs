@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace ProxyViewModel.Emitors
+{
+    /// <summary>
+    /// Adds an IDispatcherContainer implementation to the proxy, which stores the dispatcher seen
+    /// when the instance is built.
+    /// </summary>
+    public class DispatcherEmitor: EmitorBase
+    {
+        public DispatcherEmitor(TypeBuilder builder, Type operatable, IDictionary<string, object> parameters)
+            :base(builder, operatable, parameters)
+        { }
+
+        protected override void EmitContent()
+        {
+            TypeBuilder.AddInterfaceImplementation(typeof(IDispatcherContainer));
+            FieldBuilder initialDispatcher = TypeBuilder.DefineField("_initialDispatcher", typeof(Dispatcher), FieldAttributes.Private);
+            // The initializer is registered to run at construction, so the stored dispatcher is
+            // the one current when the object is created.
+            CallMethodOnConsturction(InitializeDispatcher(initialDispatcher));
+            GenerateDispatcherProperty(initialDispatcher);
+        }
+
+        /// <summary>
+        /// Emits only a public getter that returns the captured field, so the value cannot be
+        /// replaced after construction.
+        /// </summary>
+        void GenerateDispatcherProperty(FieldBuilder dispatcherField)
+        {
+            PropertyBuilder pb = TypeBuilder.DefineProperty("Dispatcher", PropertyAttributes.HasDefault, typeof(bool), new Type[] { typeof(bool) });
+            MethodBuilder getMethod = TypeBuilder.DefineMethod("get_Dispatcher",
+                MethodAttributes.SpecialName | MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot,
+                typeof(Dispatcher), Type.EmptyTypes);
+
+            ILGenerator il_Get = getMethod.GetILGenerator();
+            il_Get.Emit(OpCodes.Ldarg_0);
+            il_Get.Emit(OpCodes.Ldfld, dispatcherField);
+            il_Get.Emit(OpCodes.Nop);
+            il_Get.Emit(OpCodes.Ret);
+
+            pb.SetGetMethod(getMethod);
+        }
+
+        /// <summary>
+        /// Emits a private instance method that reads Deployment.Current.Dispatcher and stores it
+        /// in the field.
+        /// </summary>
+        MethodBuilder InitializeDispatcher(FieldBuilder initialDispatcher)
+        {
+            MethodBuilder searchMethod = TypeBuilder.DefineMethod("InitializeDispatcher",
+                MethodAttributes.Private, CallingConventions.Standard);
+
+            ILGenerator searchMethodIL = searchMethod.GetILGenerator();
+            var deploymentLocal = searchMethodIL.DeclareLocal(typeof(Deployment));
+
+            searchMethodIL.Emit(OpCodes.Ldarg_0);
+            searchMethodIL.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Current"));
+            searchMethodIL.Emit(OpCodes.Stloc_0);
+            searchMethodIL.Emit(OpCodes.Nop);
+            searchMethodIL.Emit(OpCodes.Ldloc_0);
+            searchMethodIL.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Dispatcher"));
+            searchMethodIL.Emit(OpCodes.Stfld, initialDispatcher);
+            searchMethodIL.Emit(OpCodes.Nop);
+            searchMethodIL.Emit(OpCodes.Ret);
+            return searchMethod;
+        }
+    }
+}
