@@ -1,0 +1,93 @@
+using System;
+using System.ComponentModel;
+using System.Reflection;
+using AutoViewModel.Commands;
+using Xunit;
+
+namespace ViewModelTests
+{
+    public class CalculatorViewModel
+    {
+        public int Total;
+
+        public void AddCommand(int amount)
+        {
+            Total += amount;
+        }
+
+        public bool CanExecuteAddCommand(int amount)
+        {
+            return amount > 0;
+        }
+
+        public void DivideCommand(int divisor)
+        {
+            Total /= divisor;
+        }
+    }
+
+    public class MismatchedCalculatorViewModel
+    {
+        public void AddCommand(int amount) { }
+
+        public bool CanExecuteAddCommand(string amount)
+        {
+            return true;
+        }
+    }
+
+    public class Thermometer : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+
+    public class Part001Tests
+    {
+        [Fact]
+        public void ProxyCommandConvertsTheParameterAndAsksItsPredicate()
+        {
+            var calculator = new CalculatorViewModel();
+            var add = new ProxyCommand(calculator, "AddCommand");
+
+            Assert.False(add.CanExecute("0"));
+            Assert.True(add.CanExecute("5"));
+            add.Execute("5");
+
+            Assert.Equal(5, calculator.Total);
+        }
+
+        [Fact]
+        public void PredicateOfAnotherSignatureIsRefused()
+        {
+            Assert.Throws<ApplicationException>(() => new ProxyCommand(new MismatchedCalculatorViewModel(), "AddCommand"));
+        }
+
+        [Fact]
+        public void FailedCallIsWrapped()
+        {
+            var divide = new ProxyCommand(new CalculatorViewModel(), "DivideCommand");
+
+            var error = Assert.Throws<ApplicationException>(() => divide.Execute("0"));
+
+            Assert.IsType<TargetInvocationException>(error.InnerException);
+        }
+
+        [Fact]
+        public void RaisePropertyChangedEventRaisesTheObjectsEvent()
+        {
+            var thermometer = new Thermometer();
+            string raised = null;
+            thermometer.PropertyChanged += (s, e) => raised = e.PropertyName;
+
+            AutoViewModel.ReflectionHelper.RaisePropertyChangedEvent("Degrees", thermometer);
+
+            Assert.Equal("Degrees", raised);
+        }
+
+        [Fact]
+        public void RaisePropertyChangedEventNeedsAnEvent()
+        {
+            Assert.Throws<InvalidOperationException>(() => AutoViewModel.ReflectionHelper.RaisePropertyChangedEvent("Degrees", new object()));
+        }
+    }
+}
