@@ -138,9 +138,14 @@ namespace AutoViewModel
 		    }
 
 		    MethodInfo raiseMethod = typeof(PropertyChangedEventHandler).GetMethod("Invoke", new[] { typeof(object), typeof(PropertyChangedEventArgs) });
-		    // If no handler is attached the field holds null and Invoke on it throws, so this must
-		    // only be called once something has subscribed.
-		    raiseMethod.Invoke(eventField.GetValue(targetObject), new[] { targetObject, new PropertyChangedEventArgs(propertyName) });
+		    object handler = eventField.GetValue(targetObject);
+		    // No handler attached leaves the field null: there is nobody to raise the event for.
+		    if (handler == null)
+		    {
+			    return;
+		    }
+
+		    raiseMethod.Invoke(handler, new[] { targetObject, new PropertyChangedEventArgs(propertyName) });
 	    }
     }
 }

@@ -85,6 +85,12 @@ namespace ViewModelTests
         }
 
         [Fact]
+        public void RaisePropertyChangedEventWithNoListenerDoesNothing()
+        {
+            AutoViewModel.ReflectionHelper.RaisePropertyChangedEvent("Degrees", new Thermometer());
+        }
+
+        [Fact]
         public void RaisePropertyChangedEventNeedsAnEvent()
         {
             Assert.Throws<InvalidOperationException>(() => AutoViewModel.ReflectionHelper.RaisePropertyChangedEvent("Degrees", new object()));

@@ -85,8 +85,7 @@ namespace ProxyViewModel.Commands
 					}
 					catch (Exception ex)
 					{
-						// When parameter is null, building this message itself throws.
-						throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _executeMethod.Name, parameter.GetType()), ex);
+						throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _executeMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()), ex);
 					}
 				}
 				else
@@ -111,7 +110,7 @@ namespace ProxyViewModel.Commands
 				}
 				catch (Exception ex)
 				{
-					throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _executeMethod.Name, parameter.GetType()),ex);
+					throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _executeMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()),ex);
 				}
 			}
 			else

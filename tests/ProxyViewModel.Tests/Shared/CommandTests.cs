@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ProxyViewModel;
 using ProxyViewModel.Attributes;
 using ProxyViewModel.Commands;
@@ -41,6 +42,15 @@ namespace ViewModelTests
         public bool CanExecuteSaveCommand(string id)
         {
             return true;
+        }
+    }
+
+    public class DeletingViewModel
+    {
+        public void DeleteCommand(string id)
+        {
+            if (id == null)
+                throw new ArgumentNullException("id");
         }
     }
 
@@ -85,5 +95,15 @@ namespace ViewModelTests
             Assert.Throws<Exception>(() => Proxy.Command(model, "Save").CanExecute(1));
         }
 
+        [Fact]
+        public void FailedCallWithNullParameterIsWrapped()
+        {
+            var model = ProxyViewModelFactory.CreateProxyViewModel<DeletingViewModel>();
+
+            var error = Assert.Throws<Exception>(() => Proxy.Command(model, "Delete").Execute(null));
+
+            Assert.Equal("Colud not invoke DeleteCommand method with parameter of type null. See inner exception", error.Message);
+            Assert.IsType<TargetInvocationException>(error.InnerException);
+        }
     }
 }
