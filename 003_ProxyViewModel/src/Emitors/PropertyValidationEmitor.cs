@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Linq;
 using ProxyViewModel.Attributes;
-using ProxyViewModel.Validations;
 
 namespace ProxyViewModel.Emitors
 {
