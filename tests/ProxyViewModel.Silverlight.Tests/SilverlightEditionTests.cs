@@ -38,6 +38,7 @@ namespace ViewModelTests
         }
     }
 
+    [Collection("Messaging")]
     public class SilverlightEditionTests
     {
         [Fact]

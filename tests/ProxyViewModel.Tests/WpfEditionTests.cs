@@ -29,6 +29,7 @@ namespace ViewModelTests
         }
     }
 
+    [Collection("Messaging")]
     public class WpfEditionTests
     {
         [Fact]

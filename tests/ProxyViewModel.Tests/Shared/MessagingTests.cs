@@ -36,6 +36,7 @@ namespace ViewModelTests
         }
     }
 
+    [Collection("Messaging")]
     public class MessagingTests
     {
         [Fact]
