@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Reflection;
+using System.Windows.Input;
 using AutoViewModel.Commands;
 using Xunit;
 
@@ -9,6 +10,7 @@ namespace ViewModelTests
     public class CalculatorViewModel
     {
         public int Total;
+        public object Last;
 
         public void AddCommand(int amount)
         {
@@ -23,6 +25,11 @@ namespace ViewModelTests
         public void DivideCommand(int divisor)
         {
             Total /= divisor;
+        }
+
+        public void RememberCommand(object value)
+        {
+            Last = value;
         }
     }
 
@@ -41,6 +48,7 @@ namespace ViewModelTests
         public event PropertyChangedEventHandler PropertyChanged;
     }
 
+    [Collection("Requery")]
     public class Part001Tests
     {
         [Fact]
@@ -52,8 +60,22 @@ namespace ViewModelTests
             Assert.False(add.CanExecute("0"));
             Assert.True(add.CanExecute("5"));
             add.Execute("5");
+            new ProxyCommand(calculator, "RememberCommand").Execute("note");
 
             Assert.Equal(5, calculator.Total);
+            Assert.Equal("note", calculator.Last);
+        }
+
+        [Fact]
+        public void RequeryRaisesCanExecuteChanged()
+        {
+            var add = new ProxyCommand(new CalculatorViewModel(), "AddCommand");
+            var raised = 0;
+            add.CanExecuteChanged += (s, e) => raised++;
+
+            CommandManager.InvalidateRequerySuggested();
+
+            Assert.Equal(1, raised);
         }
 
         [Fact]

@@ -112,10 +112,10 @@ namespace AutoViewModel.Commands
 
         private object ConvertObject(object input, Type objType)
         {
-            // Null and values that already have the exact type go through unchanged; anything
-            // else, such as the string "5" for an int, goes through the target type's
-            // TypeConverter.
-            if (input == null || objType == input.GetType())
+            // Null and values that already are of the target type (or derive from it) go through
+            // unchanged; anything else, such as the string "5" for an int, goes through the target
+            // type's TypeConverter.
+            if (input == null || objType.IsInstanceOfType(input))
             {
                 return input;
             }
@@ -125,8 +125,12 @@ namespace AutoViewModel.Commands
         }
 
         /// <summary>
-        /// Never raised, so bindings do not recheck CanExecute by themselves.
+        /// Raised whenever the CommandManager suggests a requery, so bindings recheck CanExecute.
         /// </summary>
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
     }
 }

@@ -54,6 +54,7 @@ namespace ViewModelTests
         }
     }
 
+    [Collection("Requery")]
     public class CommandTests
     {
         [Fact]

@@ -15,6 +15,7 @@ namespace ViewModelTests
         public virtual int Quantity { get; set; }
     }
 
+    [Collection("Requery")]
     public class ParentTests
     {
         [Fact]
@@ -38,6 +39,7 @@ namespace ViewModelTests
         }
     }
 
+    [Collection("Requery")]
     public class InvalidatorTests
     {
         [Fact]
