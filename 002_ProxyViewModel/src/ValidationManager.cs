@@ -145,12 +145,10 @@ namespace ProxyViewModel
         /// <param name="propertyName">The property name</param>
         /// <param name="toValidate">The value to validate</param>
         /// <param name="viewModel">The view model that we want to set the validity value for</param>
-        /// <returns>true if the value has validation errors, false otherwise</returns>
+        /// <returns>true if the value has no validation errors, false otherwise</returns>
         /// <remarks>Sets the validity property defined by the user, and the set of validation messages properties, all by convention</remarks>
         public static bool IsValid(Type type, string propertyName, Object toValidate, Object viewModel)
         {
-            // Contrary to the method name, the return value is true when there are errors. For
-            // example, two failures return true.
             var result = Validate(type, propertyName, toValidate);
             if (result.Where(e => !e.IsValid).Count() > 0)
             {
@@ -179,7 +177,7 @@ namespace ProxyViewModel
                 SetViewModelValidationProperties(type, propertyName, (IValidatableViewModel)viewModel, result);
             }
 
-            return result.Where(e => !e.IsValid).Count() > 0;
+            return result.Where(e => !e.IsValid).Count() == 0;
         }
 
         #region Validation Message Manipulations
@@ -236,9 +234,9 @@ namespace ProxyViewModel
         private static PropertyInfo GetPropertyInfo(Type type, string propertyName)
         {
             PropertyInfo result = null;
-            // The key uses type.Name, not FullName, so types with the same short name in different
-            // namespaces share cached entries.
-            string key = String.Format("{0}.{1}", type.Name, propertyName);
+            // The key uses type.FullName, so types with the same short name in different
+            // namespaces keep their own entries.
+            string key = String.Format("{0}.{1}", type.FullName, propertyName);
 
             Monitor.Enter(_lock2);
             try

@@ -104,7 +104,7 @@ namespace ProxyViewModel
             }
 
 
-            return resultOfValidation.Where(e => !e.IsValid).Count() > 0;
+            return resultOfValidation.Where(e => !e.IsValid).Count() == 0;
 
 
         }
@@ -132,9 +132,9 @@ namespace ProxyViewModel
         private static PropertyInfo GetPropertyInfo(Type type, string propertyName)
         {
             PropertyInfo info = null;
-            // The cache key uses the short type name, so types in different namespaces with the
-            // same name share entries.
-            var key = string.Format("{0}.{1}", type.Name, propertyName);
+            // The cache key uses the full type name, so types in different namespaces with the
+            // same name keep their own entries.
+            var key = string.Format("{0}.{1}", type.FullName, propertyName);
             lock (_lock2)
             {
                 if (_validationPropertiesMap.ContainsKey(key))

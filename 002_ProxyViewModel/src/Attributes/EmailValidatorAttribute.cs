@@ -9,12 +9,12 @@ namespace ProxyViewModel.Attributes
 	public class EmailValidatorAttribute:ValidatorBaseAttribute
 	{
 		/// <summary>
-		/// This format is not used by Validate, which builds its own message.
+		/// The format of Validate's message; {0} is the rejected value.
 		/// </summary>
-		private string _errorMessage = "{0} is not a valid email";
+		private string _errorMessage = "\"{0}\" is not a valid email";
 		public string ErrorMessage { get { return _errorMessage; } set { _errorMessage = value; } }
 
-		public static Regex EmailRegex = new Regex(@"^([a-zA-Z0-9\-\.]+)@((\[([0-9]{1,3}\.){3}[0-9]{1,3}\])|(([a-zA-Z0-9\-\.]+\.)+)([a-zA-Z]{2,4}))$");
+		public static Regex EmailRegex = new Regex(@"^([a-zA-Z0-9_\-\.\+]+)@((\[([0-9]{1,3}\.){3}[0-9]{1,3}\])|(([a-zA-Z0-9\-\.]+\.)+)([a-zA-Z]{2,}))$");
 
 		public override ValidationResult Validate(object input)
 		{
@@ -26,10 +26,10 @@ namespace ProxyViewModel.Attributes
 				return result;
 			}
 
-			// The match is case-sensitive only in the top-level domain letters allowed, which must
-			// be 2 to 4 ASCII letters, or the domain must be a bracketed dotted IPv4 form.
+			// The top-level domain must be at least 2 ASCII letters, or the domain must be a
+			// bracketed dotted IPv4 form.
 			result.IsValid = EmailRegex.IsMatch((string)input);
-			result.ValidationError = result.IsValid ? string.Empty : string.Format("\"{0}\" is not a valid email",(string)input);
+			result.ValidationError = result.IsValid ? string.Empty : string.Format(ErrorMessage,(string)input);
 			return result;
 		}
 	}

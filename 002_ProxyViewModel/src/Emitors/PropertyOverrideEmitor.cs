@@ -63,8 +63,9 @@ namespace ProxyViewModel.Emitors
 
 
             il.Emit(OpCodes.Nop);
-            // Plain ceq compares the new value with the current one; this is by reference for
-            // classes and raw for primitives. Equal values skip everything and return.
+            // Ceq compares the new value with the current one; this is by reference for classes,
+            // raw for primitives and by value for structs (see LoadOpInequality). Equal values skip
+            // everything and return.
             il.Emit(OpCodes.Ldarg_1);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Call, Operatable.GetMethod(string.Format("get_{0}", propertyName)));
@@ -76,17 +77,21 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Brtrue_S, methodLabel);
             il.Emit(OpCodes.Nop);
 
-            // The validation function's result goes into local 0, and true also jumps to the end,
-            // skipping the base setter and notification.
+            // The validation function's result goes into local 0, and false (invalid) also jumps
+            // to the end, skipping the base setter and notification.
             if (HasVlidators(info))
             {
                 il.Emit(OpCodes.Ldarg_0);
                 il.Emit(OpCodes.Ldstr, info.Name);
                 il.Emit(OpCodes.Ldarg_1);
+                if (info.PropertyType.IsValueType)
+                {
+                    il.Emit(OpCodes.Box, info.PropertyType);
+                }
                 il.Emit(OpCodes.Call, GetParameter<MethodBuilder>(Parameters.ValidationFunctionKey));
                 il.Emit(OpCodes.Stloc_0);
                 il.Emit(OpCodes.Ldloc_0);
-                il.Emit(OpCodes.Brtrue_S, methodLabel);
+                il.Emit(OpCodes.Brfalse_S, methodLabel);
                 il.Emit(OpCodes.Nop);
             }
 
@@ -199,7 +204,8 @@ namespace ProxyViewModel.Emitors
         /// <summary>
         /// For decimal, op_Inequality followed by pushing 0 lets the ceq that follows yield
         /// "equal". Example: 1.0m and 1.00m are equal, so the setter skips; a raw ceq would not be
-        /// valid on the struct.
+        /// valid on the struct. Other structs, such as DateTime or int?, are boxed and compared with
+        /// object.Equals, followed by pushing 1.
         /// </summary>
         private void LoadOpInequality(Type propertyType, ILGenerator ilGenerator)
         {
@@ -207,6 +213,16 @@ namespace ProxyViewModel.Emitors
             {
                 ilGenerator.Emit(OpCodes.Call, typeof(decimal).GetMethod("op_Inequality"));
                 ilGenerator.Emit(OpCodes.Ldc_I4_0);
+            }
+            else if (propertyType.IsValueType && !propertyType.IsPrimitive && !propertyType.IsEnum)
+            {
+                var currentValue = ilGenerator.DeclareLocal(propertyType);
+                ilGenerator.Emit(OpCodes.Stloc, currentValue);
+                ilGenerator.Emit(OpCodes.Box, propertyType);
+                ilGenerator.Emit(OpCodes.Ldloc, currentValue);
+                ilGenerator.Emit(OpCodes.Box, propertyType);
+                ilGenerator.Emit(OpCodes.Call, typeof(object).GetMethod("Equals", new[] { typeof(object), typeof(object) }));
+                ilGenerator.Emit(OpCodes.Ldc_I4_1);
             }
         }
 

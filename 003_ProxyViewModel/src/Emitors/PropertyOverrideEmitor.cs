@@ -76,17 +76,20 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Brtrue_S, loadEnd);
             il.Emit(OpCodes.Nop);
 
-            // Validation runs only when the property carries validator attributes; a true result
-            // from the validation function skips the assignment and every notification.
+            // Validation runs only when the property carries validator attributes; a false
+            // (invalid) result from the validation function skips the assignment and every
+            // notification.
             if (HasVlidators(info))
             { 
                 il.Emit(OpCodes.Ldarg_0);
                 il.Emit(OpCodes.Ldstr, info.Name);
                 il.Emit(OpCodes.Ldarg_1);
+                if (info.PropertyType.IsValueType)
+                    il.Emit(OpCodes.Box, info.PropertyType);
                 il.Emit(OpCodes.Call, GetParameter<MethodBuilder>(Parameters.ValidationFunctionKey));
                 il.Emit(OpCodes.Stloc_0);
                 il.Emit(OpCodes.Ldloc_0);
-                il.Emit(OpCodes.Brtrue_S, loadEnd);
+                il.Emit(OpCodes.Brfalse_S, loadEnd);
                 il.Emit(OpCodes.Nop);
             }
 
@@ -188,8 +191,9 @@ namespace ProxyViewModel.Emitors
         }
 
         /// <summary>
-        /// Only decimal gets a call to op_Inequality here; other types are compared by the ceq that
-        /// follows.
+        /// Decimal gets a call to op_Inequality here, and other structs, such as DateTime or int?,
+        /// are boxed and compared with object.Equals; other types are compared by the ceq that
+        /// follows alone.
         /// </summary>
         private void LoadOpInequality(Type propertyType, ILGenerator ilGenerator)
         {
@@ -197,6 +201,16 @@ namespace ProxyViewModel.Emitors
             {
                 ilGenerator.Emit(OpCodes.Call, typeof(decimal).GetMethod("op_Inequality"));
                 ilGenerator.Emit(OpCodes.Ldc_I4_0);
+            }
+            else if (propertyType.IsValueType && !propertyType.IsPrimitive && !propertyType.IsEnum)
+            {
+                var currentValue = ilGenerator.DeclareLocal(propertyType);
+                ilGenerator.Emit(OpCodes.Stloc, currentValue);
+                ilGenerator.Emit(OpCodes.Box, propertyType);
+                ilGenerator.Emit(OpCodes.Ldloc, currentValue);
+                ilGenerator.Emit(OpCodes.Box, propertyType);
+                ilGenerator.Emit(OpCodes.Call, typeof(object).GetMethod("Equals", new[] { typeof(object), typeof(object) }));
+                ilGenerator.Emit(OpCodes.Ldc_I4_1);
             }
         }
     }

@@ -17,6 +17,7 @@ namespace ViewModelTests
         public virtual string Name { get; set; }
         public virtual decimal Salary { get; set; }
         public virtual int Age { get; set; }
+        public virtual DateTime? Born { get; set; }
 
         public bool NotifyPredicateAge(int newValue, int oldValue)
         {
@@ -76,15 +77,18 @@ namespace ViewModelTests
         }
 
         [Fact]
-        public void DecimalIsComparedByValue()
+        public void StructsAreComparedByValue()
         {
             var person = ProxyViewModelFactory.CreateProxyViewModel<PersonViewModel>("Ann");
             var changes = Proxy.RecordChanges(person);
 
             person.Salary = 1.0m;
             person.Salary = 1.00m;
+            person.Born = new DateTime(1990, 5, 1);
+            person.Born = new DateTime(1990, 5, 1);
 
-            Assert.Equal(new[] { "Salary" }, changes);
+            Assert.Equal(new DateTime(1990, 5, 1), person.Born);
+            Assert.Equal(new[] { "Salary", "Born" }, changes);
         }
 
         [Fact]

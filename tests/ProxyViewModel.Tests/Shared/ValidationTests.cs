@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ProxyViewModel;
@@ -10,7 +11,7 @@ namespace ViewModelTests
     {
         public override ValidationResult Validate(object input)
         {
-            var valid = !string.IsNullOrWhiteSpace(input as string);
+            var valid = !string.IsNullOrWhiteSpace(Convert.ToString(input));
             return new ValidationResult { IsValid = valid, ValidationError = valid ? string.Empty : PropertyName + " is blank" };
         }
     }
@@ -23,6 +24,9 @@ namespace ViewModelTests
 
         [NotBlank]
         public virtual string Nickname { get; set; }
+
+        [NotBlank]
+        public virtual int Age { get; set; }
     }
 
     public class ValidationTests
@@ -42,6 +46,7 @@ namespace ViewModelTests
             Assert.Equal("E-mail", validatable.ValidationMessages.Single().PropertyName);
             Assert.False(validatable.IsViewModelValid);
             Assert.True(ValidationManager.Validate(signUp.GetType(), "Email", "ann@example.com").Single().IsValid);
+            Assert.True(ValidationManager.Validate(signUp.GetType(), "Email", "ann_lee+news@example.museum").Single().IsValid);
         }
 
         [Fact]
@@ -52,13 +57,46 @@ namespace ViewModelTests
             Assert.Equal("Nickname is blank", Proxy.Get(signUp, "NicknameLastValidationMessage"));
 
             signUp.Nickname = "ann";
+            signUp.Age = 30;
 
             Assert.Equal("ann", signUp.Nickname);
+            Assert.Equal(30, signUp.Age);
             Assert.Equal(true, Proxy.Get(signUp, "IsValidNickname"));
             Assert.Equal(string.Empty, Proxy.Get(signUp, "NicknameLastValidationMessage"));
             Assert.Empty((ObservableCollection<string>)Proxy.Get(signUp, "NicknameValidationErrors"));
             Assert.Empty(((IValidatableViewModel)signUp).ValidationMessages);
             Assert.True(((IValidatableViewModel)signUp).IsViewModelValid);
         }
+
+        [Fact]
+        public void IsValidAnswersForTheTypeItIsGiven()
+        {
+            var shopContact = new Shop.Contact();
+            var crmContact = new Crm.Contact();
+
+            Assert.True(ValidationManager.IsValid(typeof(Shop.Contact), "Name", "Ann", shopContact));
+            Assert.True(ValidationManager.IsValid(typeof(Crm.Contact), "Name", "Bob", crmContact));
+            Assert.True(crmContact.IsValidName);
+        }
+    }
+}
+
+namespace ViewModelTests.Shop
+{
+    public class Contact
+    {
+        public bool IsValidName { get; set; }
+        public string NameLastValidationMessage { get; set; }
+        public ObservableCollection<string> NameValidationErrors { get { return new ObservableCollection<string>(); } }
+    }
+}
+
+namespace ViewModelTests.Crm
+{
+    public class Contact
+    {
+        public bool IsValidName { get; set; }
+        public string NameLastValidationMessage { get; set; }
+        public ObservableCollection<string> NameValidationErrors { get { return new ObservableCollection<string>(); } }
     }
 }
