@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Linq.Expressions;
 
 namespace ProxyViewModel.Messaging
@@ -32,9 +33,11 @@ namespace ProxyViewModel.Messaging
 
         public bool Equals(MessageContract other)
         {
-            // Equality compares only hash codes, so two different contracts whose strings hash
-            // alike are treated as equal.
-            return other.GetHashCode() == GetHashCode();
+            // Equal selectors, or no selector on either side and the same parameter types, make
+            // equal contracts, as GetHashCode hashes the one or the other.
+            if (!string.IsNullOrEmpty(Selector) || !string.IsNullOrEmpty(other.Selector))
+                return Selector == other.Selector;
+            return ParametersTypes.SequenceEqual(other.ParametersTypes);
         }
 
 

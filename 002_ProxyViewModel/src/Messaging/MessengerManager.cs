@@ -35,13 +35,12 @@ namespace ProxyViewModel.Messaging
         private static readonly IDictionary<MethodInfo, bool> _methodOnNewThreadMap = new Dictionary<MethodInfo, bool>();
 
         /// <summary>
-        /// Guards the type, contract and instance maps while a view model is registered;
-        /// PublishMessage reads those maps without taking it.
+        /// Guards the type, contract and instance maps while a view model is registered and while
+        /// PublishMessage reads them.
         /// </summary>
         private static object _lock = new object();
         /// <summary>
-        /// Guards writes to the map of methods that run on a ThreadPool thread; reads before the
-        /// first write take no lock.
+        /// Guards the map of methods that run on a ThreadPool thread.
         /// </summary>
         private static object _lock1 = new object();
         /// <summary>
@@ -116,7 +115,8 @@ namespace ProxyViewModel.Messaging
                 }
 
                 // Every call adds a new entry, so registering the same instance twice makes it
-                // receive each message twice.
+                // receive each message twice. Entries of collected view models are dropped first.
+                ((List<WeakReference>)_typeAndVmMap[viewModelSourceType]).RemoveAll(e => !e.IsAlive);
                 _typeAndVmMap[viewModelSourceType].Add(new WeakReference(viewModel));
                 // This runs for types that were already analyzed too, so the list can hold the
                 // same type many times; only Contains is ever asked of it.
@@ -161,49 +161,58 @@ namespace ProxyViewModel.Messaging
         /// <param name="messageParameters">The message parameters, this can constitute of whatever data is needed for processing the message</param>
         public static void PublishMessage(string selector, params object[] messageParameters)
         {
-            // Creating constract based on passed parameters
-            var contract = new MessageContract(messageParameters.Select(e => e.GetType()).ToArray(), selector);
+            // Creating constract based on passed parameters; a null argument stands for an object
+            var contract = new MessageContract(messageParameters.Select(e => e == null ? typeof(object) : e.GetType()).ToArray(), selector);
 
-            // No contract found do nothing
-            if (!_messageContractAndTypeMethodMap.ContainsKey(contract))
+            // The maps are read under the lock that registration writes them under
+            Monitor.Enter(_lock);
+            try
             {
-                // The contract is built from the runtime types of the arguments, so an argument of
-                // a derived type does not match a receiver declared with the base type.
-                return;
-            }
-
-            // Contract was found - routing the message to its message reciever/s
-            foreach (TypeAndMethodTuple tuple in _messageContractAndTypeMethodMap[contract])
-            {
-                // Every live instance of the receiving type gets the message, not only the one
-                // that sent it.
-                foreach (var viewModel in _typeAndVmMap[tuple.Type])
+                // No contract found do nothing
+                if (!_messageContractAndTypeMethodMap.ContainsKey(contract))
                 {
-                    // If the view model is null it means it was already GCed and therefore no need to take its message reciever method into consideration
-                    if (viewModel.IsAlive && viewModel.Target != null)
+                    // The contract is built from the runtime types of the arguments, so an argument of
+                    // a derived type does not match a receiver declared with the base type.
+                    return;
+                }
+
+                // Contract was found - routing the message to its message reciever/s
+                foreach (TypeAndMethodTuple tuple in _messageContractAndTypeMethodMap[contract])
+                {
+                    // Every live instance of the receiving type gets the message, not only the one
+                    // that sent it.
+                    foreach (var viewModel in _typeAndVmMap[tuple.Type])
                     {
-                        // The target is read into a strong local so the instance cannot be
+                        // The target is read once into a strong local so the instance cannot be
                         // collected before the queued work item runs.
                         object target = viewModel.Target;
-                        // Every delivery starts on a ThreadPool thread, so publishing never waits
-                        // for receivers and receivers run in no fixed order.
-                        ThreadPool.QueueUserWorkItem(delegate
-                            {
-                                Action action = null;
-                                // Receivers marked OnNewThread, and any target that has no
-                                // Dispatcher, run directly on the ThreadPool thread.
-                                if (CallOnNewThread(tuple.MethodInfo) || !(target is IDispatcherContainer))
+                        // If the view model is null it means it was already GCed and therefore no need to take its message reciever method into consideration
+                        if (target != null)
+                        {
+                            // Every delivery starts on a ThreadPool thread, so publishing never waits
+                            // for receivers and receivers run in no fixed order.
+                            ThreadPool.QueueUserWorkItem(delegate
                                 {
-                                    // messageParameters are passed in the same order as the
-                                    // receiver's parameters, since the contract matched their
-                                    // types by position.
-                                    tuple.MethodInfo.Invoke(target, messageParameters);
-                                    return;
-                                }
-                                ((IDispatcherContainer)target).Dispatcher.Invoke(action ?? (action = () => tuple.MethodInfo.Invoke(target, messageParameters)), DispatcherPriority.Send);
-                            });
+                                    Action action = null;
+                                    // Receivers marked OnNewThread, and any target that has no
+                                    // Dispatcher, run directly on the ThreadPool thread.
+                                    if (CallOnNewThread(tuple.MethodInfo) || !(target is IDispatcherContainer))
+                                    {
+                                        // messageParameters are passed in the same order as the
+                                        // receiver's parameters, since the contract matched their
+                                        // types by position.
+                                        tuple.MethodInfo.Invoke(target, messageParameters);
+                                        return;
+                                    }
+                                    ((IDispatcherContainer)target).Dispatcher.Invoke(action ?? (action = () => tuple.MethodInfo.Invoke(target, messageParameters)), DispatcherPriority.Send);
+                                });
+                        }
                     }
                 }
+            }
+            finally
+            {
+                Monitor.Exit(_lock);
             }
         }
 
@@ -214,18 +223,17 @@ namespace ProxyViewModel.Messaging
         /// <returns>True if the messenger method should run on a new thread, false otherwise</returns>
         private static bool CallOnNewThread(MethodInfo messageReciever)
         {
-            // If we already checked it, return it's on new thread value
-            if (_methodOnNewThreadMap.ContainsKey(messageReciever))
-            {
-                // A cached answer is reused so the attribute is read only once per method.
-                return _methodOnNewThreadMap[messageReciever];
-            }
-
-            // Two threads can both miss the cache and arrive here; each computes the same value,
-            // so the second write only repeats it.
+            // The map is read and written under the lock, as several pool threads ask at once.
             Monitor.Enter(_lock1);
             try
             {
+                // If we already checked it, return it's on new thread value
+                if (_methodOnNewThreadMap.ContainsKey(messageReciever))
+                {
+                    // A cached answer is reused so the attribute is read only once per method.
+                    return _methodOnNewThreadMap[messageReciever];
+                }
+
                 // Otherwise, if it doesn't have a custom MessageReciever attribute I will return false,
                 // in any other case I will return the value of OnNewThread property of that custom attribute
                 bool result = false;
@@ -237,14 +245,12 @@ namespace ProxyViewModel.Messaging
                     result = customAttr.OnNewThread;
                 }
                 _methodOnNewThreadMap[messageReciever] = result; 
+                return result;
             }
             finally
             {
                 Monitor.Exit(_lock1);
             }
-            // Re-reading the map returns the value just stored by this call or by another thread
-            // for the same method.
-            return _methodOnNewThreadMap[messageReciever];
         }
 
         #region Nested Type: TypeAndMethodTuple

@@ -1,10 +1,11 @@
 using System;
+using System.Linq;
 
 namespace ProxyViewModel.Messaging
 {
     /// <summary>
-    /// Identifies a message by its selector and its parameter types; equality compares hash codes
-    /// only.
+    /// Identifies a message by its selector and its parameter types; a null selector is the same
+    /// as an empty one.
     /// </summary>
     internal class MessageContract : IEquatable<MessageContract>
     {
@@ -28,9 +29,9 @@ namespace ProxyViewModel.Messaging
 
         public bool Equals(MessageContract other)
         {
-            // Two distinct contracts whose strings collide in hash code compare equal. Passing
-            // null throws.
-            return other.GetHashCode() == this.GetHashCode();
+            // Passing null throws.
+            return this.ParametersTypes.SequenceEqual(other.ParametersTypes) &&
+                (this.Selector ?? string.Empty) == (other.Selector ?? string.Empty);
         }
 
         public override bool Equals(object obj)

@@ -71,7 +71,8 @@ namespace ProxyViewModel.Messaging
                     _typeAndVmMap[type] = new List<WeakReference>();
                 }
                 // A weak reference lets collected view models drop out, and publishing skips any
-                // reference whose target has gone.
+                // reference whose target has gone; such references are removed here.
+                ((List<WeakReference>)_typeAndVmMap[type]).RemoveAll(e => !e.IsAlive);
                 _typeAndVmMap[type].Add(new WeakReference(viewModel));
                 // This runs for every registration that gets this far, so the analyzed list can
                 // hold the same type more than once.
@@ -105,42 +106,47 @@ namespace ProxyViewModel.Messaging
 
         /// <summary>
         /// The contract comes from the runtime types of the arguments, so a receiver declared with
-        /// a base type or interface parameter will not match. A null argument throws here.
+        /// a base type or interface parameter will not match. A null argument stands for an object.
         /// </summary>
         public static void PublishMessage(string selector, params object[] messageParameters)
         {
-            var contract = new MessageContract(messageParameters.Select(e=>e.GetType()).ToArray(), selector);
-            // Read without the registration lock.
-            if(!_messageContractAndTypeMethodMap.ContainsKey(contract))
+            var contract = new MessageContract(messageParameters.Select(e=>e == null ? typeof(object) : e.GetType()).ToArray(), selector);
+            // Read under the registration lock.
+            lock (_lock)
             {
-                return;
-            }
-
-            foreach (var tuple in _messageContractAndTypeMethodMap[contract])
-            {
-                foreach(var weakRef in _typeAndVmMap[tuple.Type])
+                if(!_messageContractAndTypeMethodMap.ContainsKey(contract))
                 {
-                    if(weakRef.IsAlive && weakRef.Target != null)
+                    return;
+                }
+
+                foreach (var tuple in _messageContractAndTypeMethodMap[contract])
+                {
+                    foreach(var weakRef in _typeAndVmMap[tuple.Type])
                     {
+                        // The target is read once, so it cannot be collected between the check
+                        // and the delivery.
                         var viewModel = weakRef.Target;
-                        // Every delivery is queued on the thread pool, so the publisher never
-                        // waits for receivers to run.
-                        ThreadPool.QueueUserWorkItem(e =>
+                        if(viewModel != null)
                         {
-                            // The receiver runs on the pool thread when it asks for a new thread
-                            // or when the view model has no dispatcher. Otherwise it is marshalled
-                            // through the view model's dispatcher.
-                            if (CallOnNewThread(tuple.MethodInfo) || !(viewModel is IDispatcherContainer))
+                            // Every delivery is queued on the thread pool, so the publisher never
+                            // waits for receivers to run.
+                            ThreadPool.QueueUserWorkItem(e =>
                             {
-                                tuple.MethodInfo.Invoke(viewModel, messageParameters);
-                            }
-                            else
-                            {
-                                var dispatcher = ((IDispatcherContainer)viewModel).Dispatcher;
-                                dispatcher.BeginInvoke(new Action(()=> tuple.MethodInfo.Invoke(viewModel, messageParameters)));
-                            }
-                            
-                        });                        
+                                // The receiver runs on the pool thread when it asks for a new thread
+                                // or when the view model has no dispatcher. Otherwise it is marshalled
+                                // through the view model's dispatcher.
+                                if (CallOnNewThread(tuple.MethodInfo) || !(viewModel is IDispatcherContainer))
+                                {
+                                    tuple.MethodInfo.Invoke(viewModel, messageParameters);
+                                }
+                                else
+                                {
+                                    var dispatcher = ((IDispatcherContainer)viewModel).Dispatcher;
+                                    dispatcher.BeginInvoke(new Action(()=> tuple.MethodInfo.Invoke(viewModel, messageParameters)));
+                                }
+                                
+                            });                        
+                        }
                     }
                 }
             }
@@ -152,13 +158,14 @@ namespace ProxyViewModel.Messaging
         /// </summary>
         private static bool CallOnNewThread(MethodInfo messageReciever)
         {
-            if(_methodOnNewThreadMap.ContainsKey(messageReciever))
-            {
-                return _methodOnNewThreadMap[messageReciever];
-            }
-
+            // The map is read and written under the lock, as several pool threads ask at once.
             lock(_lock1)
             {
+                if(_methodOnNewThreadMap.ContainsKey(messageReciever))
+                {
+                    return _methodOnNewThreadMap[messageReciever];
+                }
+
                 var onNewThreadValue = false;
                 var attribute = messageReciever.GetCustomAttributes(typeof (MessageRecieverAttribute), true).OfType<MessageRecieverAttribute>().
                     FirstOrDefault();
@@ -167,9 +174,8 @@ namespace ProxyViewModel.Messaging
                     onNewThreadValue = attribute.OnNewThread;
                 }
                 _methodOnNewThreadMap[messageReciever] = onNewThreadValue;
+                return onNewThreadValue;
             }
-
-            return _methodOnNewThreadMap[messageReciever];                   
         }
 
         #endregion
