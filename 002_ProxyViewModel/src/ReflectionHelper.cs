@@ -40,8 +40,8 @@ namespace ProxyViewModel
         internal static bool CanOverrideProperty(PropertyInfo info)
         {
             // GetSetMethod() without arguments returns only a public setter. IsVirtual is also
-            // true for sealed overrides and interface implementations.
-            return info.GetSetMethod() != null && info.GetSetMethod().IsVirtual;
+            // true for sealed overrides and interface implementations, which IsFinal rules out.
+            return info.GetSetMethod() != null && info.GetSetMethod().IsVirtual && !info.GetSetMethod().IsFinal;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ProxyViewModel.Attributes;
 using System.Linq;
 using System.Collections.ObjectModel;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace ProxyViewModel
@@ -411,9 +412,9 @@ namespace ProxyViewModel
             Monitor.Enter(_lock3);
             try
             {
-                // Keyed by hash code, so two live view models with equal hash codes share one
-                // cached collection.
-                string key = String.Format("{0}.{1}.{2}", type.FullName, propertyName, (viewModel.GetHashCode()));
+                // Keyed by the identity hash code, which a view model's own GetHashCode does not
+                // change.
+                string key = String.Format("{0}.{1}.{2}", type.FullName, propertyName, (RuntimeHelpers.GetHashCode(viewModel)));
                 if (_validationMessagesPropertiesAndCollectionsMap.ContainsKey(key))
                 {
                     var value = _validationMessagesPropertiesAndCollectionsMap[key];

@@ -28,7 +28,7 @@ namespace ProxyViewModel
 
         internal static bool CanOverrideProperty(PropertyInfo info)
         {
-            return info.GetSetMethod() != null && info.GetSetMethod().IsVirtual;
+            return info.GetSetMethod() != null && info.GetSetMethod().IsVirtual && !info.GetSetMethod().IsFinal;
 
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using ProxyViewModel.Attributes;
 
 namespace ProxyViewModel
@@ -26,8 +27,8 @@ namespace ProxyViewModel
         private static readonly Dictionary<string, PropertyInfo> _validationPropertiesMap =
             new Dictionary<string, PropertyInfo>();
         /// <summary>
-        /// Key is type, property and the view model's hash code. Two live view models with equal
-        /// hash codes would share one entry.
+        /// Key is type, property and the view model's identity hash code, which a view model's own
+        /// GetHashCode does not change.
         /// </summary>
         private static readonly Dictionary<string, WeakReference> _validationMessagesPropertiesAndCollectionsMap =
             new Dictionary<string, WeakReference>();
@@ -261,7 +262,7 @@ namespace ProxyViewModel
         {
             lock(_lock3)
             {
-                var key = type.FullName + "." + propertyName + "." + viewModel.GetHashCode();
+                var key = type.FullName + "." + propertyName + "." + RuntimeHelpers.GetHashCode(viewModel);
                 if(_validationMessagesPropertiesAndCollectionsMap.ContainsKey(key))
                 {
                     var item = _validationMessagesPropertiesAndCollectionsMap[key];

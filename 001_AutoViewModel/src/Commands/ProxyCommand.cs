@@ -71,7 +71,7 @@ namespace AutoViewModel.Commands
                         throw new ApplicationException(
                             string.Format(
                                 "Colud not invoke {0} method with parameter of type {1}. See inner exception",
-                                _executeMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()), exc);
+                                _canExecuteMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()), exc);
                     }
                 }
                 else

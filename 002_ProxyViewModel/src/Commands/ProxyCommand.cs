@@ -14,6 +14,10 @@ namespace ProxyViewModel.Commands
 		private readonly object _viewModel;
 		private readonly string _executeMethodName;
 		private MethodInfo _canExecuteMethod;
+		/// <summary>
+		/// CommandManager holds RequerySuggested handlers weakly, so the command keeps its own.
+		/// </summary>
+		private readonly EventHandler _requerySuggestedHandler;
 		public ProxyCommand(object viewModel,string executeMethodName)
 		{
 			_viewModel = viewModel;
@@ -26,7 +30,8 @@ namespace ProxyViewModel.Commands
 			_executeMethodName = executeMethodName;
 
 			//Hook the required events
-			CommandManager.RequerySuggested += new EventHandler(CommandManager_RequerySuggested);
+			_requerySuggestedHandler = new EventHandler(CommandManager_RequerySuggested);
+			CommandManager.RequerySuggested += _requerySuggestedHandler;
 			
 		}
 		void CommandManager_RequerySuggested(object sender, EventArgs e)
@@ -85,7 +90,7 @@ namespace ProxyViewModel.Commands
 					}
 					catch (Exception ex)
 					{
-						throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _executeMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()), ex);
+						throw new Exception(string.Format("Colud not invoke {0} method with parameter of type {1}. See inner exception", _canExecuteMethod.Name, parameter == null ? "null" : parameter.GetType().ToString()), ex);
 					}
 				}
 				else

@@ -24,15 +24,20 @@ namespace ProxyViewModel.Commands
 		/// </summary>
 		private static readonly PropertyChangedEventHandler _handler = new PropertyChangedEventHandler((s, e) =>
 		{
-			// The handler reads the map outside the lock, and a sender cast to null would throw on
-			// the key lookup.
-			if (_invalidatorViewMoldeMap.ContainsKey(s as INotifyPropertyChanged))
+			// The handler reads the map under the lock that registration writes it under. A sender
+			// cast to null would throw on the key lookup.
+			lock (_lock)
 			{
-				_invalidatorViewMoldeMap[s as INotifyPropertyChanged].Where(v=>v.IsAlive).ToList().ForEach(v =>
-					{
-						object viewModel = v.Target;
-						InvalidateRequerySuggested(viewModel);
-					});
+				if (_invalidatorViewMoldeMap.ContainsKey(s as INotifyPropertyChanged))
+				{
+					_invalidatorViewMoldeMap[s as INotifyPropertyChanged].Where(v=>v.IsAlive).ToList().ForEach(v =>
+						{
+							// The view model can still be collected after IsAlive was read.
+							object viewModel = v.Target;
+							if (viewModel != null)
+								InvalidateRequerySuggested(viewModel);
+						});
+				}
 			}
 		});
 		/// <summary>

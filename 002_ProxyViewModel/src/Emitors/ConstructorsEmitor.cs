@@ -29,7 +29,7 @@ namespace ProxyViewModel.Emitors
 			var gen = builder.GetILGenerator();
 			gen.Emit(OpCodes.Ldarg_0);
 			for (var i = 0; i < inputConstructor.GetParameters().Count(); i++)
-				gen.Emit(OpCodes.Ldarg,i + 1);
+				gen.Emit(OpCodes.Ldarg,(short)(i + 1));
 			gen.Emit(OpCodes.Call, inputConstructor);
 			// Only methods registered before this emitter runs are called, so it has to run after
 			// the other emitters.

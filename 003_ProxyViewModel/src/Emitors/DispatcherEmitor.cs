@@ -33,7 +33,7 @@ namespace ProxyViewModel.Emitors
         /// </summary>
         void GenerateDispatcherProperty(FieldBuilder dispatcherField)
         {
-            PropertyBuilder pb = TypeBuilder.DefineProperty("Dispatcher", PropertyAttributes.HasDefault, typeof(bool), new Type[] { typeof(bool) });
+            PropertyBuilder pb = TypeBuilder.DefineProperty("Dispatcher", PropertyAttributes.HasDefault, typeof(Dispatcher), Type.EmptyTypes);
             MethodBuilder getMethod = TypeBuilder.DefineMethod("get_Dispatcher",
                 MethodAttributes.SpecialName | MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot,
                 typeof(Dispatcher), Type.EmptyTypes);
