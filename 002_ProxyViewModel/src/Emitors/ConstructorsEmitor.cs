@@ -33,9 +33,9 @@ namespace ProxyViewModel.Emitors
 			gen.Emit(OpCodes.Call, inputConstructor);
 			// Only methods registered before this emitter runs are called, so it has to run after
 			// the other emitters.
-			if (GetParameter<List<MethodInfo>>("FunctionsToCallOnConstruction")!=null)
+			if (GetParameter<List<MethodInfo>>(Parameters.MethodsToCallOnConstructionKey)!=null)
 			{
-				foreach (var methodCall in GetParameter<List<MethodInfo>>("FunctionsToCallOnConstruction"))
+				foreach (var methodCall in GetParameter<List<MethodInfo>>(Parameters.MethodsToCallOnConstructionKey))
 				{
 					gen.Emit(OpCodes.Ldarg_0);
 					gen.Emit(OpCodes.Call,methodCall);

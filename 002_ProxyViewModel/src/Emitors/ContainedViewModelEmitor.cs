@@ -22,7 +22,7 @@ namespace ProxyViewModel.Emitors
 			DefineSetMethod(parentViewModelField);
 			MethodBuilder invalidatePaanretnCmdsMethod = DefineInvalidateParentCommandsMethod(parentViewModelField);
 			// The method is handed on to later emitters through the shared parameters.
-			CurrentParameters["InvalidateParentViewModelMethod"] = invalidatePaanretnCmdsMethod;
+			CurrentParameters[Parameters.InvalidateParentViewModelMethodKey] = invalidatePaanretnCmdsMethod;
 		}
 
 		private FieldBuilder DefineField()

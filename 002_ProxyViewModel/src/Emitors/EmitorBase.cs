@@ -61,12 +61,12 @@ namespace ProxyViewModel.Emitors
 		/// </summary>
 		public void CallMethodOnConsturction(MethodInfo info)
 		{
-			if (!_parameters.ContainsKey("FunctionsToCallOnConstruction")) 
+			if (!_parameters.ContainsKey(Parameters.MethodsToCallOnConstructionKey)) 
 			{
-				_parameters["FunctionsToCallOnConstruction"] = new List<MethodInfo>();
+				_parameters[Parameters.MethodsToCallOnConstructionKey] = new List<MethodInfo>();
 			}
 
-			((List<MethodInfo>)_parameters["FunctionsToCallOnConstruction"]).Add(info);
+			((List<MethodInfo>)_parameters[Parameters.MethodsToCallOnConstructionKey]).Add(info);
 		}
 		
 

@@ -86,7 +86,7 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ret);
 
             // Later emitters read this entry to call validation from generated code.
-            CurrentParameters["ValidationFunction"] = method;
+            CurrentParameters[Parameters.ValidationFunctionKey] = method;
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace ProxyViewModel.Emitors
             // Depends on "RaisePropertyChangedMethod" having been stored by an emitter that ran
             // earlier.
             PropertyOverrideEmitor.InvokeRaisePropertyChanged(il, info.Name,
-                GetParameter<MethodInfo>("RaisePropertyChangedMethod"));
+                GetParameter<MethodInfo>(Parameters.RaisePropertyChangedMethodKey));
 
             il.MarkLabel(label1);
             il.Emit(OpCodes.Ret);

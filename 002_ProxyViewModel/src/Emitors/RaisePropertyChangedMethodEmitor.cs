@@ -37,7 +37,7 @@ namespace ProxyViewModel.Emitors
                 method = GenerateRaisePropertyChanged();
             }
 
-            CurrentParameters["RaisePropertyChangedMethod"] = method;
+            CurrentParameters[Parameters.RaisePropertyChangedMethodKey] = method;
         }
 
         private MethodInfo GenerateRaisePropertyChanged()
@@ -48,9 +48,9 @@ namespace ProxyViewModel.Emitors
 
             // The parameter key begins with a space, so it only matches an entry stored under that
             // exact key.
-            if (GetParameter<FieldInfo>(" PropertyChangedField") != null)
+            if (GetParameter<FieldInfo>(Parameters.PropertyChangedFieldKey) != null)
             {
-                GenerateEventInvokeNormal(il, GetParameter<FieldInfo>(" PropertyChangedField"));
+                GenerateEventInvokeNormal(il, GetParameter<FieldInfo>(Parameters.PropertyChangedFieldKey));
             }
             else
             {

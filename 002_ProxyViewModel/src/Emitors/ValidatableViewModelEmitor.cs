@@ -91,7 +91,7 @@ namespace ProxyViewModel.Emitors
 
             // The setter notifies only on a change, using the raise method chosen earlier.
             validProperty.SetSetMethod(PropertyValidationEmitor.GenerateObservableSetter(validProperty, isValidField,TypeBuilder,
-                GetParameter<MethodInfo>("RaisePropertyChangedMethod"), _attributes));
+                GetParameter<MethodInfo>(Parameters.RaisePropertyChangedMethodKey), _attributes));
             validProperty.SetGetMethod(validMethod);
 
 

@@ -79,7 +79,7 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ret);
             // Later emitors read the method under this key, so the key must stay
             // "ValidationFunction".
-            CurrentParameters["ValidationFunction"] = validationMethod;
+            CurrentParameters[Parameters.ValidationFunctionKey] = validationMethod;
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Stfld, field);
             // Needs "RaisePropertyChangedMethod" in the shared parameters, so
             // RaisePropertyChangedMethodEmitor must run before this emitor.
-            PropertyOverrideEmitor.InvokeRaisePropertyChanged(il, info.Name, GetParameter<MethodInfo>("RaisePropertyChangedMethod"));
+            PropertyOverrideEmitor.InvokeRaisePropertyChanged(il, info.Name, GetParameter<MethodInfo>(Parameters.RaisePropertyChangedMethodKey));
             il.MarkLabel(label);
             il.Emit(OpCodes.Ret);
             return setterBuilder;

@@ -32,7 +32,7 @@ namespace ProxyViewModel.Emitors
             {
                 raisePropertyChangedMetod = GenerateRaisePropertyChanged();
             }
-            CurrentParameters["RaisePropertyChangedMethod"] = raisePropertyChangedMetod;
+            CurrentParameters[Parameters.RaisePropertyChangedMethodKey] = raisePropertyChangedMetod;
         }
 
         private MethodInfo GenerateRaisePropertyChanged()
@@ -42,9 +42,9 @@ namespace ProxyViewModel.Emitors
 
             // The key has a leading space, so it only matches an entry stored under exactly that
             // same string.
-            if (GetParameter<FieldInfo>(" PropertyChangedField") != null)
+            if (GetParameter<FieldInfo>(Parameters.PropertyChangedFieldKey) != null)
             {
-                GenerateEventInvokeNormal(il, GetParameter<FieldInfo>(" PropertyChangedField"));
+                GenerateEventInvokeNormal(il, GetParameter<FieldInfo>(Parameters.PropertyChangedFieldKey));
             }
             else
             {

@@ -63,7 +63,7 @@ namespace ProxyViewModel.Emitors
 
             // The setter raises change notification and uses the same virtual, new-slot attributes
             // as the getter, so both accessors can implement the interface.
-            info.SetSetMethod(PropertyValidationEmitor.GenerateObservableSetter(info, isValidField, TypeBuilder, GetParameter<MethodInfo>("RaisePropertyChangedMethod"), _attributes));
+            info.SetSetMethod(PropertyValidationEmitor.GenerateObservableSetter(info, isValidField, TypeBuilder, GetParameter<MethodInfo>(Parameters.RaisePropertyChangedMethodKey), _attributes));
             info.SetGetMethod(getter);
         }
 
