@@ -72,19 +72,19 @@ namespace ProxyViewModel
         /// <summary>
         /// Guards the validators map, which StoreValidator and Validate both use.
         /// </summary>
-        private static readonly object _lock1 = new object();
+        private static readonly object _validatorsLock = new object();
         /// <summary>
         /// Guards the property info cache.
         /// </summary>
-        private static readonly object _lock2 = new object();
+        private static readonly object _propertyInfosLock = new object();
         /// <summary>
         /// Guards the validation message collection cache.
         /// </summary>
-        private static readonly object _lock3 = new object();
+        private static readonly object _validationMessagesLock = new object();
         /// <summary>
         /// Guards the friendly name cache.
         /// </summary>
-        private static readonly object _lock4 = new object();
+        private static readonly object _friendlyNamesLock = new object();
 
         /// <summary>
         /// Stores a validator for a given propety in a given type
@@ -99,7 +99,7 @@ namespace ProxyViewModel
         /// </remarks>
         public static void StoreValidator(Type type, string propertyName, ValidatorBaseAttribute validator)
         {
-            Monitor.Enter(_lock1);
+            Monitor.Enter(_validatorsLock);
             try
             {
                 IDictionary<string, IList<ValidatorBaseAttribute>> propertiesValidators;
@@ -135,7 +135,7 @@ namespace ProxyViewModel
             }
             finally
             {
-                Monitor.Exit(_lock1);
+                Monitor.Exit(_validatorsLock);
             }
         }
 
@@ -239,7 +239,7 @@ namespace ProxyViewModel
             // namespaces keep their own entries.
             string key = String.Format("{0}.{1}", type.FullName, propertyName);
 
-            Monitor.Enter(_lock2);
+            Monitor.Enter(_propertyInfosLock);
             try
             {
                 if (_validationPropertiesMap.ContainsKey(key))
@@ -256,7 +256,7 @@ namespace ProxyViewModel
             }
             finally
             {
-                Monitor.Exit(_lock2);
+                Monitor.Exit(_propertyInfosLock);
             }
 
             return result;
@@ -273,7 +273,7 @@ namespace ProxyViewModel
         public static ValidationResult[] Validate(Type type, string propertyName, Object toValidate)
         {
             ValidatorBaseAttribute[] properties = null;
-            Monitor.Enter(_lock1);
+            Monitor.Enter(_validatorsLock);
             try
             {
                 IDictionary<string, IList<ValidatorBaseAttribute>> propertiesMap;
@@ -291,7 +291,7 @@ namespace ProxyViewModel
             }
             finally
             {
-                Monitor.Exit(_lock1);
+                Monitor.Exit(_validatorsLock);
             }
 
             if (properties == null)
@@ -346,7 +346,7 @@ namespace ProxyViewModel
             // The friendly name defaults to the property name when no ValidationFriendlyName
             // attribute is present.
             var propertyFreindlyName = propertyInfo.Name;
-            Monitor.Enter(_lock4);
+            Monitor.Enter(_friendlyNamesLock);
             try
             {
                 if (_propertisFriendlyNamesMap.ContainsKey(propertyInfo))
@@ -369,7 +369,7 @@ namespace ProxyViewModel
             }
             finally
             {
-                Monitor.Exit(_lock4);
+                Monitor.Exit(_friendlyNamesLock);
             }
 
             // Messages are matched by friendly name, so two properties with the same friendly name
@@ -409,7 +409,7 @@ namespace ProxyViewModel
         /// <returns>The view model validation errors collection</returns>
         private static ObservableCollection<string> RetrieveValidationMessagesProperty(Type type, string propertyName, Object viewModel)
         {
-            Monitor.Enter(_lock3);
+            Monitor.Enter(_validationMessagesLock);
             try
             {
                 // Keyed by the identity hash code, which a view model's own GetHashCode does not
@@ -436,7 +436,7 @@ namespace ProxyViewModel
             }
             finally
             {
-                Monitor.Exit(_lock3);
+                Monitor.Exit(_validationMessagesLock);
             }
         }
     }

@@ -14,10 +14,10 @@ namespace ProxyViewModel
     public class ValidationManager
     {
 
-        private static readonly object _lock1 = new object();
-        private static readonly object _lock2 = new object();
-        private static readonly object _lock3 = new object();
-        private static readonly object _lock4 = new object();
+        private static readonly object _validatorsLock = new object();
+        private static readonly object _propertyInfosLock = new object();
+        private static readonly object _validationMessagesLock = new object();
+        private static readonly object _friendlyNamesLock = new object();
         /// <summary>
         /// Validators keyed first by the type's full name and then by property name.
         /// </summary>
@@ -42,7 +42,7 @@ namespace ProxyViewModel
         /// </summary>
         public static void StoreValidator(Type type, string propertyName, ValidatorBaseAttribute validator)
         {
-            lock (_lock1)
+            lock (_validatorsLock)
             {
                 IDictionary<string, IList<ValidatorBaseAttribute>> validatorByProperty = null;
                 if (_viewModelTypesAndValidators.ContainsKey(type.FullName))
@@ -136,7 +136,7 @@ namespace ProxyViewModel
             // The cache key uses the full type name, so types in different namespaces with the
             // same name keep their own entries.
             var key = string.Format("{0}.{1}", type.FullName, propertyName);
-            lock (_lock2)
+            lock (_propertyInfosLock)
             {
                 if (_validationPropertiesMap.ContainsKey(key))
                 {
@@ -159,7 +159,7 @@ namespace ProxyViewModel
         public static ValidationResult[] Validate(Type type, string propertyName, object toValidate)
         {
             ValidatorBaseAttribute[] validators = null;
-            lock (_lock1)
+            lock (_validatorsLock)
             {
                 var validatorByPropertyDico = _viewModelTypesAndValidators.ContainsKey(type.FullName)
                                                   ? _viewModelTypesAndValidators[type.FullName]
@@ -209,7 +209,7 @@ namespace ProxyViewModel
             var propertyInfo = GetPropertyInfo(type, propertyName);
             // The property name is used unless a ValidationFriendlyNameAttribute gives another.
             string propertyFreindlyName = propertyInfo.Name;
-            lock (_lock4)
+            lock (_friendlyNamesLock)
             {
                 if (_propertisFriendlyNamesMap.ContainsKey(propertyInfo))
                 {
@@ -260,7 +260,7 @@ namespace ProxyViewModel
         /// </summary>
         private static ObservableCollection<string> RetrieveValidationMessagesProperty(Type type, string propertyName, object viewModel)
         {
-            lock(_lock3)
+            lock(_validationMessagesLock)
             {
                 var key = type.FullName + "." + propertyName + "." + RuntimeHelpers.GetHashCode(viewModel);
                 if(_validationMessagesPropertiesAndCollectionsMap.ContainsKey(key))

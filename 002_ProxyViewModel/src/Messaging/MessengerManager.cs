@@ -42,7 +42,7 @@ namespace ProxyViewModel.Messaging
         /// <summary>
         /// Guards the map of methods that run on a ThreadPool thread.
         /// </summary>
-        private static object _lock1 = new object();
+        private static object _onNewThreadLock = new object();
         /// <summary>
         /// Methods with this exact name are treated as message receivers even when they carry no
         /// attribute.
@@ -224,7 +224,7 @@ namespace ProxyViewModel.Messaging
         private static bool CallOnNewThread(MethodInfo messageReciever)
         {
             // The map is read and written under the lock, as several pool threads ask at once.
-            Monitor.Enter(_lock1);
+            Monitor.Enter(_onNewThreadLock);
             try
             {
                 // If we already checked it, return it's on new thread value
@@ -249,7 +249,7 @@ namespace ProxyViewModel.Messaging
             }
             finally
             {
-                Monitor.Exit(_lock1);
+                Monitor.Exit(_onNewThreadLock);
             }
         }
 

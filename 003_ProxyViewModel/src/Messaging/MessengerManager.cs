@@ -19,7 +19,7 @@ namespace ProxyViewModel.Messaging
     {
 
         private static object _lock = new object();
-        private static object _lock1 = new object();        
+        private static object _onNewThreadLock = new object();        
         private static readonly Dictionary<Type, IList<WeakReference>> _typeAndVmMap = new Dictionary<Type, IList<WeakReference>>();
         private static readonly Dictionary<MessageContract, IList<TypeAndMethodTuple>> _messageContractAndTypeMethodMap =
             new Dictionary<MessageContract, IList<TypeAndMethodTuple>>();
@@ -159,7 +159,7 @@ namespace ProxyViewModel.Messaging
         private static bool CallOnNewThread(MethodInfo messageReciever)
         {
             // The map is read and written under the lock, as several pool threads ask at once.
-            lock(_lock1)
+            lock(_onNewThreadLock)
             {
                 if(_methodOnNewThreadMap.ContainsKey(messageReciever))
                 {
