@@ -37,13 +37,13 @@ namespace AutoViewModel
             return info.GetSetMethod() != null && info.GetSetMethod().IsVirtual;
         }
 
-        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<Attribute>(Type inputType)
+        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<TAttribute>(Type inputType)
         {
             // Attributes are matched by exact type, so a subclass of the requested attribute type
             // does not count.
             var methods = inputType
                 .GetMethods(PublicProtectedPrivate)
-                .Where(e => e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(Attribute)))
+                .Where(e => e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(TAttribute)))
                 .Select(e => e).ToList();
 
             return methods;

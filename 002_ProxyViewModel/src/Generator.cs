@@ -18,10 +18,10 @@ namespace ProxyViewModel
 
         public Generator()
         {
-            _assemblyBuilder = DefineTypeBuilder();
+            _assemblyBuilder = DefineAssemblyBuilder();
         }
 
-        private AssemblyBuilder DefineTypeBuilder(string name = "ObservablePropertiesAssembly")
+        private AssemblyBuilder DefineAssemblyBuilder(string name = "ObservablePropertiesAssembly")
         {
             // The assembly is run-only and is not saved; every proxy type lives in this single
             // dynamic assembly.
@@ -57,9 +57,9 @@ namespace ProxyViewModel
 
             typeBuilder.SetParent(inputType);
 
-            foreach (var l in GetEmitors(typeBuilder, inputType))
+            foreach (var emitor in GetEmitors(typeBuilder, inputType))
             {
-                l.Emit();
+                emitor.Emit();
             }
 
             _typesMap.Add(inputType, typeBuilder.CreateType());

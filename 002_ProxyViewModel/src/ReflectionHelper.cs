@@ -47,14 +47,14 @@ namespace ProxyViewModel
         /// <summary>
         /// Returns the methods that are marked with a certain attribute
         /// </summary>
-        /// <typeparam name="Attribute">The attribute</typeparam>
+        /// <typeparam name="TAttribute">The attribute</typeparam>
         /// <param name="inputType">The type</param>
         /// <returns>The methods</returns>
-        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<Attribute>(Type inputType)
+        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<TAttribute>(Type inputType)
         {
             // Only an exact attribute type matches; an attribute derived from the requested type
             // is not found.
-            return inputType.GetMethods(PublicProtectedPrivate).Where(e => (e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(Attribute)))).Select(e => e).ToList();
+            return inputType.GetMethods(PublicProtectedPrivate).Where(e => (e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(TAttribute)))).Select(e => e).ToList();
         }
 
         /// <summary>

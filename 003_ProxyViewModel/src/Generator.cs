@@ -18,10 +18,10 @@ namespace ProxyViewModel
 
         public Generator()
         {
-            _assemblyBuilder = DefineTypeBuilder("ObservablePropertiesAssembly");
+            _assemblyBuilder = DefineAssemblyBuilder("ObservablePropertiesAssembly");
         }
 
-        private AssemblyBuilder DefineTypeBuilder(string name = "ObservablePropertiesAssembly")
+        private AssemblyBuilder DefineAssemblyBuilder(string name = "ObservablePropertiesAssembly")
         {
             // The name argument is ignored; every dynamic assembly gets the same simple name.
             AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName() { Name = "ObservablePropertiesAssembly" }, AssemblyBuilderAccess.Run);
@@ -47,7 +47,7 @@ namespace ProxyViewModel
         private void GenerateType(Type inputType)
         {
             // Each generated type gets a fresh dynamic assembly and a module named by a GUID.
-            var moduleBuilder = DefineTypeBuilder(inputType.GetType().Name).DefineDynamicModule(Guid.NewGuid().ToString());
+            var moduleBuilder = DefineAssemblyBuilder(inputType.GetType().Name).DefineDynamicModule(Guid.NewGuid().ToString());
 
             var typeBuilder = moduleBuilder.DefineType(
                                         GenerateTypeName(inputType),

@@ -35,11 +35,11 @@ namespace ProxyViewModel
         /// <summary>
         /// Matches on the exact attribute type, so attributes derived from it are not found.
         /// </summary>
-        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<Attribute>(Type inputType) 
+        internal static IList<MethodInfo> GetMethodsMarkedWithAttribute<TAttribute>(Type inputType) 
         {
             return inputType.GetMethods(PublicProtectedPrivate)
                 .Where(e => e.GetCustomAttributes(true)
-                .Select(a => a.GetType()).Contains(typeof(Attribute))).Select(e=>e).ToList();
+                .Select(a => a.GetType()).Contains(typeof(TAttribute))).Select(e=>e).ToList();
         }
 
         /// <summary>

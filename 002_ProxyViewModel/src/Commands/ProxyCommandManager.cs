@@ -17,7 +17,7 @@ namespace ProxyViewModel.Commands
 		/// View models are held weakly, so an invalidator does not keep them alive. Dead entries
 		/// are skipped but never pruned here.
 		/// </summary>
-		private static readonly IDictionary<INotifyPropertyChanged, List<WeakReference>> _invalidatorViewMoldeMap = new Dictionary<INotifyPropertyChanged, List<WeakReference>>();
+		private static readonly IDictionary<INotifyPropertyChanged, List<WeakReference>> _invalidatorViewModelMap = new Dictionary<INotifyPropertyChanged, List<WeakReference>>();
 		/// <summary>
 		/// A single shared handler, so each invalidator is subscribed at most once whatever the
 		/// number of view models.
@@ -28,9 +28,9 @@ namespace ProxyViewModel.Commands
 			// cast to null would throw on the key lookup.
 			lock (_lock)
 			{
-				if (_invalidatorViewMoldeMap.ContainsKey(s as INotifyPropertyChanged))
+				if (_invalidatorViewModelMap.ContainsKey(s as INotifyPropertyChanged))
 				{
-					_invalidatorViewMoldeMap[s as INotifyPropertyChanged].Where(v=>v.IsAlive).ToList().ForEach(v =>
+					_invalidatorViewModelMap[s as INotifyPropertyChanged].Where(v=>v.IsAlive).ToList().ForEach(v =>
 						{
 							// The view model can still be collected after IsAlive was read.
 							object viewModel = v.Target;
@@ -71,16 +71,16 @@ namespace ProxyViewModel.Commands
 				var inv = (INotifyPropertyChanged)invalidator;
 				// The first registration for an invalidator subscribes the handler. Later ones
 				// only add to its list.
-				if (!_invalidatorViewMoldeMap.ContainsKey(inv))
+				if (!_invalidatorViewModelMap.ContainsKey(inv))
 				{
 					inv.PropertyChanged += _handler;
-					_invalidatorViewMoldeMap[inv] = new List<WeakReference>();
+					_invalidatorViewModelMap[inv] = new List<WeakReference>();
 				}
-				var list = _invalidatorViewMoldeMap[inv];
+				var list = _invalidatorViewModelMap[inv];
 				// Registering the same pair twice does nothing.
 				if (list.Where(e=>e.Target == viewModel).Count() == 0)
 				{
-					_invalidatorViewMoldeMap[inv].Add(new WeakReference(viewModel));
+					_invalidatorViewModelMap[inv].Add(new WeakReference(viewModel));
 				}
 			}
 		}
@@ -91,21 +91,21 @@ namespace ProxyViewModel.Commands
 			lock (_lock)
 			{
 				var inv = (invalidator as INotifyPropertyChanged);
-				if (_invalidatorViewMoldeMap.ContainsKey(inv))
+				if (_invalidatorViewModelMap.ContainsKey(inv))
 				{
-					var list = _invalidatorViewMoldeMap[inv];
+					var list = _invalidatorViewModelMap[inv];
 					WeakReference toRemove = list.Where(wr => wr.Target == viewModel).FirstOrDefault();
 					if (toRemove != null)
 					{
-						_invalidatorViewMoldeMap[inv].Remove(toRemove);
+						_invalidatorViewModelMap[inv].Remove(toRemove);
 					}
 
 					// Once the last view model is removed, the invalidator is unsubscribed so it
 					// stops holding the handler.
-					if (_invalidatorViewMoldeMap[inv].Count == 0)
+					if (_invalidatorViewModelMap[inv].Count == 0)
 					{
 						inv.PropertyChanged -= _handler;
-						_invalidatorViewMoldeMap.Remove(inv);
+						_invalidatorViewModelMap.Remove(inv);
 					}
 				}
 			}

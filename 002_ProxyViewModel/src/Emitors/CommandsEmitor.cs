@@ -25,15 +25,15 @@ namespace ProxyViewModel.Emitors
 			//Search for methods whose name ends with 'Command' and does not start with 'CanExecute'.
 			MethodInfo[] commandMethods = ReflectionHelper.GetMethodsByNameMatch(Operatable, "^(?!CanExecute).+Command$");
 			//Of those, the 'void Command()' or 'void Command(type param)' methods will be used as Command properties.
-			IDictionary<string, FieldInfo> _commandsToInitialize = new Dictionary<string, FieldInfo>();
+			IDictionary<string, FieldInfo> commandsToInitialize = new Dictionary<string, FieldInfo>();
 			// Methods that return values or take several parameters are skipped without error.
 			commandMethods.Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1).Select(m => m).ToList().ForEach(item =>
 				{
-					FieldInfo commandProp = BuildCommandProperty(item);
-					_commandsToInitialize[item.Name] = commandProp;
+					FieldInfo commandField = BuildCommandProperty(item);
+					commandsToInitialize[item.Name] = commandField;
 				});
 		
-			GenerateInitializeFunction(_commandsToInitialize);
+			GenerateInitializeFunction(commandsToInitialize);
 		}
 
 		private void GenerateInitializeFunction(IDictionary<string,FieldInfo> commandsToInitialize)

@@ -20,9 +20,9 @@ namespace ProxyViewModel.Emitors
 			TypeBuilder.AddInterfaceImplementation(typeof(IContainedViewModel));
 			FieldBuilder parentViewModelField = DefineField();
 			DefineSetMethod(parentViewModelField);
-			MethodBuilder invalidatePaanretnCmdsMethod = DefineInvalidateParentCommandsMethod(parentViewModelField);
+			MethodBuilder invalidateParentCommandsMethod = DefineInvalidateParentCommandsMethod(parentViewModelField);
 			// The method is handed on to later emitters through the shared parameters.
-			CurrentParameters[Parameters.InvalidateParentViewModelMethodKey] = invalidatePaanretnCmdsMethod;
+			CurrentParameters[Parameters.InvalidateParentViewModelMethodKey] = invalidateParentCommandsMethod;
 		}
 
 		private FieldBuilder DefineField()

@@ -89,7 +89,7 @@ namespace ProxyViewModel.Emitors
             ilAccesors.DeclareLocal(typeof(PropertyChangedEventHandler));
             ilAccesors.DeclareLocal(typeof(bool));
 
-            Label label1 = ilAccesors.DefineLabel();
+            Label loopLabel = ilAccesors.DefineLabel();
 
             ilAccesors.Emit(OpCodes.Ldarg_0);
             ilAccesors.Emit(OpCodes.Ldfld, propertyChangedField);
@@ -97,7 +97,7 @@ namespace ProxyViewModel.Emitors
 
             // Loop start: local 1 is the snapshot, local 2 the combined delegate, local 0 the
             // value CompareExchange found.
-            ilAccesors.MarkLabel(label1);
+            ilAccesors.MarkLabel(loopLabel);
 
             ilAccesors.Emit(OpCodes.Ldloc_0);
             ilAccesors.Emit(OpCodes.Stloc_1);
@@ -128,7 +128,7 @@ namespace ProxyViewModel.Emitors
             ilAccesors.Emit(OpCodes.Ceq);
             ilAccesors.Emit(OpCodes.Stloc_3);
             ilAccesors.Emit(OpCodes.Ldloc_3);
-            ilAccesors.Emit(OpCodes.Brtrue_S, label1);
+            ilAccesors.Emit(OpCodes.Brtrue_S, loopLabel);
             ilAccesors.Emit(OpCodes.Ret);
         }
 
@@ -154,13 +154,13 @@ namespace ProxyViewModel.Emitors
             ilAccesors.DeclareLocal(typeof(PropertyChangedEventHandler));
             ilAccesors.DeclareLocal(typeof(bool));
 
-            Label label1 = ilAccesors.DefineLabel();
+            Label loopLabel = ilAccesors.DefineLabel();
 
             ilAccesors.Emit(OpCodes.Ldarg_0);
             ilAccesors.Emit(OpCodes.Ldfld, propertyChangedField);
             ilAccesors.Emit(OpCodes.Stloc_0);
 
-            ilAccesors.MarkLabel(label1);
+            ilAccesors.MarkLabel(loopLabel);
 
             ilAccesors.Emit(OpCodes.Ldloc_0);
             ilAccesors.Emit(OpCodes.Stloc_1);
@@ -187,7 +187,7 @@ namespace ProxyViewModel.Emitors
             ilAccesors.Emit(OpCodes.Ceq);
             ilAccesors.Emit(OpCodes.Stloc_3);
             ilAccesors.Emit(OpCodes.Ldloc_3);
-            ilAccesors.Emit(OpCodes.Brtrue_S, label1);
+            ilAccesors.Emit(OpCodes.Brtrue_S, loopLabel);
             ilAccesors.Emit(OpCodes.Ret);
         }
     }

@@ -21,18 +21,18 @@ namespace ProxyViewModel.Emitors
 
         protected override void EmitContent()
         {
-            MethodInfo notifyPropertyChangeMethod;
+            MethodInfo notifyPredicate;
 
             foreach (var info in ReflectionHelper.GetPublicVirtualProperties(Operatable))
             {
                 // A base method named NotifyPredicate plus the property name is used only when it
                 // takes (new, old) of the property type and returns bool.
-                notifyPropertyChangeMethod = ReflectionHelper.GetMethodByName(Operatable, string.Format("NotifyPredicate{0}", info.Name));
+                notifyPredicate = ReflectionHelper.GetMethodByName(Operatable, string.Format("NotifyPredicate{0}", info.Name));
 
                 if (info.GetSetMethod() != null && info.GetGetMethod() != null)
                 {
                     // override set method
-                    OverrideSetMethod(info, TypeBuilder, info.Name, DoesMethodQulifyAsPredicate(notifyPropertyChangeMethod, info) ? notifyPropertyChangeMethod : null);
+                    OverrideSetMethod(info, TypeBuilder, info.Name, DoesMethodQulifyAsPredicate(notifyPredicate, info) ? notifyPredicate : null);
                 }
             }
         }

@@ -155,7 +155,7 @@ namespace ProxyViewModel.Emitors
 
             // The flag starts as true through a method run at construction, so a property counts
             // as valid until validation reports otherwise.
-            CallMethodOnConsturction(DefaultFiledToTrue(field));
+            CallMethodOnConsturction(DefaultFieldToTrue(field));
 
             var getterMethod = TypeBuilder.DefineMethod(string.Format("get_{0}", isValidProperty.Name),
                MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Family
@@ -240,8 +240,8 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ceq);
             il.Emit(OpCodes.Stloc_0);
             il.Emit(OpCodes.Ldloc_0);
-            System.Reflection.Emit.Label label1 = il.DefineLabel();
-            il.Emit(OpCodes.Brtrue_S, label1);
+            Label endLabel = il.DefineLabel();
+            il.Emit(OpCodes.Brtrue_S, endLabel);
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldarg_1);
@@ -252,7 +252,7 @@ namespace ProxyViewModel.Emitors
             PropertyOverrideEmitor.InvokeRaisePropertyChanged(il, info.Name,
                 GetParameter<MethodInfo>(Parameters.RaisePropertyChangedMethodKey));
 
-            il.MarkLabel(label1);
+            il.MarkLabel(endLabel);
             il.Emit(OpCodes.Ret);
 
             return method;
@@ -283,8 +283,8 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ceq);
             il.Emit(OpCodes.Stloc_0);
             il.Emit(OpCodes.Ldloc_0);
-            System.Reflection.Emit.Label label1 = il.DefineLabel();
-            il.Emit(OpCodes.Brtrue_S, label1);
+            Label endLabel = il.DefineLabel();
+            il.Emit(OpCodes.Brtrue_S, endLabel);
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldarg_1);
@@ -292,7 +292,7 @@ namespace ProxyViewModel.Emitors
 
             PropertyOverrideEmitor.InvokeRaisePropertyChanged(il, info.Name, raisePropertyChanged);
 
-            il.MarkLabel(label1);
+            il.MarkLabel(endLabel);
             il.Emit(OpCodes.Ret);
 
             return method;
@@ -316,7 +316,7 @@ namespace ProxyViewModel.Emitors
             return method;
         }
 
-        private MethodInfo DefaultFiledToTrue(FieldBuilder field)
+        private MethodInfo DefaultFieldToTrue(FieldBuilder field)
         {
             var method = TypeBuilder.DefineMethod(string.Format("SetIsValid{0}", field.Name),
                 MethodAttributes.Private, typeof(void), Type.EmptyTypes);

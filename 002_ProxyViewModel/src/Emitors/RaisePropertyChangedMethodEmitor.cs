@@ -77,8 +77,8 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ceq);
             il.Emit(OpCodes.Stloc_0);
             il.Emit(OpCodes.Ldloc_0);
-            System.Reflection.Emit.Label label1 = il.DefineLabel();
-            il.Emit(OpCodes.Brtrue_S, label1);
+            Label endLabel = il.DefineLabel();
+            il.Emit(OpCodes.Brtrue_S, endLabel);
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, propertyChangedField);
@@ -90,7 +90,7 @@ namespace ProxyViewModel.Emitors
                 typeof (PropertyChangedEventHandler).GetMethod("Invoke",
                     new Type[] {typeof (object), typeof (PropertyChangedEventArgs)}));
             il.Emit(OpCodes.Nop);
-            il.MarkLabel(label1);
+            il.MarkLabel(endLabel);
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ret);
 

@@ -53,22 +53,22 @@ namespace ProxyViewModel.Emitors
         /// </summary>
         MethodBuilder InitializeDispatcher(FieldBuilder initialDispatcher)
         {
-            MethodBuilder searchMethod = TypeBuilder.DefineMethod("InitializeDispatcher",
+            MethodBuilder methodBuilder = TypeBuilder.DefineMethod("InitializeDispatcher",
                 MethodAttributes.Private, CallingConventions.Standard);
 
-            ILGenerator searchMethodIL = searchMethod.GetILGenerator();
-            var deploymentLocal = searchMethodIL.DeclareLocal(typeof(Deployment));
+            ILGenerator ilGenerator = methodBuilder.GetILGenerator();
+            var deploymentLocal = ilGenerator.DeclareLocal(typeof(Deployment));
 
-            searchMethodIL.Emit(OpCodes.Ldarg_0);
-            searchMethodIL.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Current"));
-            searchMethodIL.Emit(OpCodes.Stloc_0);
-            searchMethodIL.Emit(OpCodes.Nop);
-            searchMethodIL.Emit(OpCodes.Ldloc_0);
-            searchMethodIL.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Dispatcher"));
-            searchMethodIL.Emit(OpCodes.Stfld, initialDispatcher);
-            searchMethodIL.Emit(OpCodes.Nop);
-            searchMethodIL.Emit(OpCodes.Ret);
-            return searchMethod;
+            ilGenerator.Emit(OpCodes.Ldarg_0);
+            ilGenerator.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Current"));
+            ilGenerator.Emit(OpCodes.Stloc_0);
+            ilGenerator.Emit(OpCodes.Nop);
+            ilGenerator.Emit(OpCodes.Ldloc_0);
+            ilGenerator.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Dispatcher"));
+            ilGenerator.Emit(OpCodes.Stfld, initialDispatcher);
+            ilGenerator.Emit(OpCodes.Nop);
+            ilGenerator.Emit(OpCodes.Ret);
+            return methodBuilder;
         }
     }
 }

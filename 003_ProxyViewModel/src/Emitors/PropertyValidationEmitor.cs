@@ -132,7 +132,7 @@ namespace ProxyViewModel.Emitors
             var isValidField = TypeBuilder.DefineField(string.Format("_{0}", isValidProperty.Name), typeof(bool), FieldAttributes.Private);
             // The flag is set to true when the object is constructed, so a property counts as
             // valid until a validation says otherwise.
-            CallMethodOnConsturction(DefaultFiledToTrue(isValidField));
+            CallMethodOnConsturction(DefaultFieldToTrue(isValidField));
             var getter = TypeBuilder.DefineMethod(string.Format("get_{0}", isValidProperty.Name), MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig, typeof(bool), Type.EmptyTypes);
             var il = getter.GetILGenerator();
             il.DeclareLocal(typeof(bool));
@@ -151,14 +151,14 @@ namespace ProxyViewModel.Emitors
 
         private void GenerateValidationMessagesProperty(PropertyBuilder validationErrorsProperty)
         {
-            var lastValidationErrorField = TypeBuilder.DefineField(
+            var validationErrorsField = TypeBuilder.DefineField(
                                                         string.Format("_{0}", validationErrorsProperty.Name),
                                                         typeof(ObservableCollection<string>),
                                                         FieldAttributes.Private);
             // The collection is created when the object is constructed, so this getter never
             // returns null, and the property has no setter, so the same instance always stays in
             // place.
-            CallMethodOnConsturction(DeclareErrorMessagesCollection(lastValidationErrorField));
+            CallMethodOnConsturction(DeclareErrorMessagesCollection(validationErrorsField));
 
             var getter = TypeBuilder.DefineMethod(string.Format("get_{0}", validationErrorsProperty.Name), MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig, typeof(ObservableCollection<string>), Type.EmptyTypes);
 
@@ -166,7 +166,7 @@ namespace ProxyViewModel.Emitors
 
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Ldfld, lastValidationErrorField);
+            il.Emit(OpCodes.Ldfld, validationErrorsField);
             il.Emit(OpCodes.Nop);
             il.Emit(OpCodes.Ret);
             validationErrorsProperty.SetGetMethod(getter);
@@ -246,7 +246,7 @@ namespace ProxyViewModel.Emitors
             return builder;
         }
 
-        private MethodInfo DefaultFiledToTrue(FieldBuilder field)
+        private MethodInfo DefaultFieldToTrue(FieldBuilder field)
         {
             // This produces names like "SetIsValid_IsValidName", because the field name already
             // holds the prefix.
