@@ -41,12 +41,10 @@ namespace AutoViewModel
         {
             // Attributes are matched by exact type, so a subclass of the requested attribute type
             // does not count.
-            var methods = inputType
+            return inputType
                 .GetMethods(PublicProtectedPrivate)
                 .Where(e => e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(TAttribute)))
-                .Select(e => e).ToList();
-
-            return methods;
+                .ToList();
         }
 
         internal static MethodInfo GetMethod(Type inputType, string name, params Type[] parameters)

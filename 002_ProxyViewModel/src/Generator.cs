@@ -25,8 +25,7 @@ namespace ProxyViewModel
         {
             // The assembly is run-only and is not saved; every proxy type lives in this single
             // dynamic assembly.
-            var builder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName() { Name = "ObservablePropertiesAssembly" }, AssemblyBuilderAccess.Run);
-            return builder;
+            return AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName() { Name = "ObservablePropertiesAssembly" }, AssemblyBuilderAccess.Run);
         }
 
         public Type GetProxy<T>(params object[] constructorParameters)

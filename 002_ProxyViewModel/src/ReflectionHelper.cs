@@ -54,7 +54,7 @@ namespace ProxyViewModel
         {
             // Only an exact attribute type matches; an attribute derived from the requested type
             // is not found.
-            return inputType.GetMethods(PublicProtectedPrivate).Where(e => (e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(TAttribute)))).Select(e => e).ToList();
+            return inputType.GetMethods(PublicProtectedPrivate).Where(e => (e.GetCustomAttributes(true).Select(a => a.GetType()).Contains(typeof(TAttribute)))).ToList();
         }
 
         /// <summary>

@@ -24,8 +24,7 @@ namespace ProxyViewModel
         private AssemblyBuilder DefineAssemblyBuilder(string name = "ObservablePropertiesAssembly")
         {
             // The name argument is ignored; every dynamic assembly gets the same simple name.
-            AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName() { Name = "ObservablePropertiesAssembly" }, AssemblyBuilderAccess.Run);
-            return assemblyBuilder;
+            return AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName() { Name = "ObservablePropertiesAssembly" }, AssemblyBuilderAccess.Run);
         }
 
         /// <summary>

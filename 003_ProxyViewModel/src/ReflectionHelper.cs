@@ -39,7 +39,7 @@ namespace ProxyViewModel
         {
             return inputType.GetMethods(PublicProtectedPrivate)
                 .Where(e => e.GetCustomAttributes(true)
-                .Select(a => a.GetType()).Contains(typeof(TAttribute))).Select(e=>e).ToList();
+                .Select(a => a.GetType()).Contains(typeof(TAttribute))).ToList();
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace ProxyViewModel.Attributes
 			// The top-level domain must be at least 2 ASCII letters, or the domain must be a
 			// bracketed dotted IPv4 form.
 			result.IsValid = EmailRegex.IsMatch((string)input);
-			result.ValidationError = result.IsValid ? string.Empty : string.Format(ErrorMessage,(string)input);
+			result.ValidationError = result.IsValid ? string.Empty : string.Format(ErrorMessage,input);
 			return result;
 		}
 	}

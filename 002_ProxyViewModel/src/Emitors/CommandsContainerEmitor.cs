@@ -34,8 +34,7 @@ namespace ProxyViewModel.Emitors
 
 		private FieldBuilder DefineField()
 		{
-			var field = TypeBuilder.DefineField("_commands", typeof(List<ProxyCommand>), FieldAttributes.Private);
-			return field;
+			return TypeBuilder.DefineField("_commands", typeof(List<ProxyCommand>), FieldAttributes.Private);
 		}
 
 		private void DefineProperty(FieldBuilder field)
@@ -47,7 +46,7 @@ namespace ProxyViewModel.Emitors
 			var getter = TypeBuilder.DefineMethod("get_Commands", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName, typeof(IList<ProxyCommand>), Type.EmptyTypes);
 			//Generate IL
 			var ilGenerator = getter.GetILGenerator();
-			var returnLocal = ilGenerator.DeclareLocal(typeof(IList<ProxyCommand>));
+			ilGenerator.DeclareLocal(typeof(IList<ProxyCommand>));
 			ilGenerator.Emit(OpCodes.Nop);
 			ilGenerator.Emit(OpCodes.Ldarg_0);
 			ilGenerator.Emit(OpCodes.Ldfld, field);

@@ -27,7 +27,7 @@ namespace ProxyViewModel.Emitors
 			//Of those, the 'void Command()' or 'void Command(type param)' methods will be used as Command properties.
 			IDictionary<string, FieldInfo> commandsToInitialize = new Dictionary<string, FieldInfo>();
 			// Methods that return values or take several parameters are skipped without error.
-			commandMethods.Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1).Select(m => m).ToList().ForEach(item =>
+			commandMethods.Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length <= 1).ToList().ForEach(item =>
 				{
 					FieldInfo commandField = BuildCommandProperty(item);
 					commandsToInitialize[item.Name] = commandField;
@@ -70,8 +70,7 @@ namespace ProxyViewModel.Emitors
 
 		private FieldBuilder DefineField(string propertyName)
 		{
-			var field = TypeBuilder.DefineField("_" + propertyName, typeof(ICommand), FieldAttributes.Private);
-			return field;
+			return TypeBuilder.DefineField("_" + propertyName, typeof(ICommand), FieldAttributes.Private);
 		}
 
 		private MethodBuilder BuildGetter(string commandName,string executeMethodName,FieldBuilder field)
@@ -79,7 +78,7 @@ namespace ProxyViewModel.Emitors
 			//Build the method that returns the command
 			MethodBuilder commandMethod = TypeBuilder.DefineMethod("get_" + commandName, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName, typeof(ICommand), Type.EmptyTypes);
 			var ilGenerator = commandMethod.GetILGenerator();
-			var returnLocal = ilGenerator.DeclareLocal(typeof(ProxyCommand));
+			ilGenerator.DeclareLocal(typeof(ProxyCommand));
 			ilGenerator.Emit(OpCodes.Nop);
 			//Load 'this' pointer on top of the stack(memory operations are stack based)
 			ilGenerator.Emit(OpCodes.Ldarg_0);

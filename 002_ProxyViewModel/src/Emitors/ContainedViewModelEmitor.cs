@@ -27,8 +27,7 @@ namespace ProxyViewModel.Emitors
 
 		private FieldBuilder DefineField()
 		{
-			var field = TypeBuilder.DefineField("_parentViewModel", typeof(Object), FieldAttributes.Private);
-			return field;
+			return TypeBuilder.DefineField("_parentViewModel", typeof(Object), FieldAttributes.Private);
 		}
 
 		private void DefineSetMethod(FieldBuilder parentViewModelField)
@@ -47,7 +46,7 @@ namespace ProxyViewModel.Emitors
 			// throws when this method runs.
 			MethodBuilder builder = TypeBuilder.DefineMethod("InvalidateParentViewModel", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig, CallingConventions.Standard, null, null);
 			var ilGenerator = builder.GetILGenerator();
-			var returnlocal = ilGenerator.DeclareLocal(typeof(bool));
+			ilGenerator.DeclareLocal(typeof(bool));
 			ilGenerator.Emit(OpCodes.Nop);
 			ilGenerator.Emit(OpCodes.Ldarg_0);
 			ilGenerator.Emit(OpCodes.Ldfld, parentViewModelField);

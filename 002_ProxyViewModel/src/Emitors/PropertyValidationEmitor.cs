@@ -69,7 +69,7 @@ namespace ProxyViewModel.Emitors
             il.Emit(OpCodes.Ldarg_0);
             // GetType is called on the instance, so the lookup uses the runtime type of the proxy
             // object.
-            il.Emit(OpCodes.Call, Operatable.GetMethod("GetType")); ;
+            il.Emit(OpCodes.Call, Operatable.GetMethod("GetType"));
             il.Emit(OpCodes.Ldarg_1);
             il.Emit(OpCodes.Ldarg_2);
             il.Emit(OpCodes.Ldarg_0);

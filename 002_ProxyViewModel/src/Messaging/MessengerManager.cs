@@ -193,7 +193,6 @@ namespace ProxyViewModel.Messaging
                             // for receivers and receivers run in no fixed order.
                             ThreadPool.QueueUserWorkItem(delegate
                                 {
-                                    Action action = null;
                                     // Receivers marked OnNewThread, and any target that has no
                                     // Dispatcher, run directly on the ThreadPool thread.
                                     if (CallOnNewThread(tuple.MethodInfo) || !(target is IDispatcherContainer))
@@ -204,7 +203,7 @@ namespace ProxyViewModel.Messaging
                                         tuple.MethodInfo.Invoke(target, messageParameters);
                                         return;
                                     }
-                                    ((IDispatcherContainer)target).Dispatcher.Invoke(action ?? (action = () => tuple.MethodInfo.Invoke(target, messageParameters)), DispatcherPriority.Send);
+                                    ((IDispatcherContainer)target).Dispatcher.Invoke(new Action(() => tuple.MethodInfo.Invoke(target, messageParameters)), DispatcherPriority.Send);
                                 });
                         }
                     }

@@ -57,7 +57,7 @@ namespace ProxyViewModel.Emitors
                 MethodAttributes.Private, CallingConventions.Standard);
 
             ILGenerator ilGenerator = methodBuilder.GetILGenerator();
-            var deploymentLocal = ilGenerator.DeclareLocal(typeof(Deployment));
+            ilGenerator.DeclareLocal(typeof(Deployment));
 
             ilGenerator.Emit(OpCodes.Ldarg_0);
             ilGenerator.Emit(OpCodes.Call, typeof(Deployment).GetMethod("get_Current"));
