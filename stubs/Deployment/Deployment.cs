@@ -1,5 +1,5 @@
 // Stand-in for Silverlight's System.Windows.Deployment, which neither .NET Framework nor Mono has:
-// it holds only what 003's DispatcherEmitor calls.
+// it holds only what the Silverlight edition's DispatcherEmitor calls.
 using System.Windows.Threading;
 
 namespace System.Windows

@@ -49,7 +49,7 @@ namespace ViewModelTests
     }
 
     [Collection("Requery")]
-    public class Part001Tests
+    public class AutoViewModelTests
     {
         [Fact]
         public void ProxyCommandConvertsTheParameterAndAsksItsPredicate()
